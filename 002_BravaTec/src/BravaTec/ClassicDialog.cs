@@ -85,7 +85,7 @@ public sealed class ClassicDialog : Form {
             // first match is called with the text topic and the method returns. If no assembly has
             // it, the built-in message box text is shown instead.
             foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies()) {
-                Type lisp = assembly.GetType("BrineRo.Ribbon.LispBridge", false);
+                Type lisp = assembly.GetType("CalsaLio.LispBridge", false);
                 if (lisp == null) continue;
                 MethodInfo help = lisp.GetMethod("HelpTopic", new[] {typeof(ResultBuffer)});
                 if (help == null) continue;
@@ -207,7 +207,7 @@ public sealed class ClassicDialog : Form {
             else if (c == 2) pen = false;
             else if (c == 3 || c == 4) { if (p >= end || data[p] == 0) return null; scale = c == 3 ? scale / data[p++] : scale * data[p++]; }
             else if (c == 5) stack.Push(new PointF(x, y));
-            else if (c == 6) { if (!stack.TryPop(out PointF saved)) return null; x = saved.X; y = saved.Y; }
+            else if (c == 6) { if (stack.Count == 0) return null; PointF saved = stack.Pop(); x = saved.X; y = saved.Y; }
             else if (c == 8 || c == 9) {
                 // Opcode 8 reads one signed-byte displacement pair; opcode 9 reads pairs until a
                 // (0,0) terminator. Both fail if a pair would run past the body.
