@@ -23,7 +23,7 @@ namespace CalsaLio
         /// Keyed by document, so each drawing has at most one foreground progress window. Entries
         /// are removed only by the window's Closed handler.
         /// </summary>
-        static readonly Dictionary<Autodesk.AutoCAD.ApplicationServices.Document, BatchPdfProgressWindow> ForegroundPlots = new();
+        internal static readonly Dictionary<Autodesk.AutoCAD.ApplicationServices.Document, BatchPdfProgressWindow> ForegroundPlots = new();
 
         /// <summary>
         /// The first argument selects the action, and the later arguments depend on it. Unknown

@@ -1,3 +1,8 @@
+/*
+ * Builds a Lisp expression that loads a script only when its command is undefined or was loaded
+ * under an older generation, and registers commands that each forward to the catalog runner under
+ * the same name. Invalidate starts a new generation, so every script reloads on its next use.
+ */
 using System;
 using System.Text.RegularExpressions;
 using Autodesk.AutoCAD.Runtime;

@@ -298,6 +298,26 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public IEnumerator GetEnumerator() => records.Where(r => !r.IsErased).Select(r => r.ObjectId).ToList().GetEnumerator();
     }
 
+    public struct DBDictionaryEntry
+    {
+        public DBDictionaryEntry(string key, ObjectId value) { Key = key; Value = value; }
+        public string Key { get; }
+        public ObjectId Value { get; }
+    }
+
+    public class DBDictionary : DBObject, IEnumerable
+    {
+        internal readonly List<DBDictionaryEntry> entries = new List<DBDictionaryEntry>();
+        public IEnumerator GetEnumerator() => entries.Where(e => !e.Value.IsErased).ToList().GetEnumerator();
+    }
+
+    public class Layout : DBObject
+    {
+        public string LayoutName { get; set; }
+        public int TabOrder { get; set; }
+        public bool ModelType => TabOrder == 0;
+    }
+
     public class BlockTable : SymbolTable { }
     public class LayerTable : SymbolTable { }
     public class LinetypeTable : SymbolTable { }
@@ -371,6 +391,15 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Add(LayerTableId, new LayerTableRecord { Name = "0" });
             foreach (string name in new[] { "ByBlock", "ByLayer", "Continuous" }) Add(LinetypeTableId, new LinetypeTableRecord { Name = name });
             Add(TextStyleTableId, new TextStyleTableRecord { Name = "Standard" });
+            var layouts = new DBDictionary();
+            layouts.Attach(this, ObjectId.Null);
+            LayoutDictionaryId = layouts.ObjectId;
+            foreach (string name in new[] { "Model", "Layout1", "Layout2" })
+            {
+                var layout = new Layout { LayoutName = name, TabOrder = layouts.entries.Count };
+                layout.Attach(this, LayoutDictionaryId);
+                layouts.entries.Add(new DBDictionaryEntry(name, layout.ObjectId));
+            }
         }
 
         ObjectId Table(SymbolTable table) { table.Attach(this, ObjectId.Null); return table.ObjectId; }
@@ -381,6 +410,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId LinetypeTableId { get; }
         public ObjectId TextStyleTableId { get; }
         public ObjectId CurrentSpaceId { get; }
+        public ObjectId LayoutDictionaryId { get; }
         public string Filename { get; private set; } = "";
         public TransactionManager TransactionManager { get; } = new TransactionManager();
 
