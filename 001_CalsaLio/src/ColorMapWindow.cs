@@ -18,7 +18,7 @@ internal sealed class ColorMapWindow : Window
     private readonly CheckBox blocks;
     private readonly TextBlock status = DialogUi.Text("");
 
-    /// <summary>Null until Apply succeeds; then the nine values in the order of the incoming state.</summary>
+    /// <summary>Null until OK succeeds; then the nine values in the order of the incoming state.</summary>
     internal string[] Settings { get; private set; }
 
     internal ColorMapWindow(string[] state)
@@ -41,7 +41,7 @@ internal sealed class ColorMapWindow : Window
         scope.Children.Add(blocks);
         status.Foreground = Brushes.Firebrick;
         outer.Children.Add(status);
-        var apply = DialogUi.Button(UiLanguage.Text("Apply", "Áp dụng"), true);
+        var apply = DialogUi.Button("OK", true);
         apply.Click += delegate { Finish(); };
         DialogUi.Footer(outer, this, apply, "color-map", "2026-10-29");
         Loaded += delegate { colors[0].Focus(); };
