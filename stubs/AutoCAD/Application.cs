@@ -30,7 +30,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
     {
         internal SystemVariableChangedEventArgs(string name) { Name = name; }
         public string Name { get; }
-        public bool Changed => true;
     }
 
     public sealed class DocumentCollection
@@ -112,7 +111,6 @@ namespace Autodesk.AutoCAD.EditorInput
     {
         readonly ObjectId[] ids;
         internal SelectionSet(ObjectId[] ids) { this.ids = ids; }
-        public int Count => ids.Length;
         public ObjectId[] GetObjectIds() => (ObjectId[])ids.Clone();
     }
 
@@ -141,14 +139,11 @@ namespace Autodesk.AutoCAD.EditorInput
     public sealed class Editor
     {
         readonly ApplicationServices.Document document;
-        ViewTableRecord view = new ViewTableRecord();
         internal Editor(ApplicationServices.Document document) { this.document = document; }
 
-        public ApplicationServices.Document Document => document;
         public Matrix3d CurrentUserCoordinateSystem { get; set; } = Matrix3d.Identity;
 
         public void WriteMessage(string message) { Console.Out.Write(message); Console.Out.Flush(); }
-        public void WriteMessage(string format, params object[] values) { WriteMessage(string.Format(format, values)); }
 
         /// <summary>Shows the prompt and reads one line; null when input has ended.</summary>
         string Ask(string prompt) { WriteMessage(prompt); return Console.In.ReadLine()?.Trim(); }
@@ -202,8 +197,8 @@ namespace Autodesk.AutoCAD.EditorInput
             return ids.Count == 0 ? new PromptSelectionResult(PromptStatus.Error, null) : new PromptSelectionResult(PromptStatus.OK, new SelectionSet(ids.ToArray()));
         }
 
-        public ViewTableRecord GetCurrentView() => new ViewTableRecord { ViewDirection = view.ViewDirection, Target = view.Target, ViewTwist = view.ViewTwist, PerspectiveEnabled = view.PerspectiveEnabled };
-        public void SetCurrentView(ViewTableRecord value) { view = new ViewTableRecord { ViewDirection = value.ViewDirection, Target = value.Target, ViewTwist = value.ViewTwist, PerspectiveEnabled = value.PerspectiveEnabled }; }
+        /// <summary>The stand-in always looks at the drawing from the top, as a new drawing does.</summary>
+        public ViewTableRecord GetCurrentView() => new ViewTableRecord();
         public void Regen() { }
     }
 }

@@ -31,14 +31,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public object Value { get; }
     }
 
-    public sealed class ResultBuffer : IEnumerable, IDisposable
+    public sealed class ResultBuffer : IDisposable
     {
         readonly List<TypedValue> values = new List<TypedValue>();
         public ResultBuffer() { }
         public ResultBuffer(params TypedValue[] values) { this.values.AddRange(values); }
         public void Add(TypedValue value) { values.Add(value); }
         public TypedValue[] AsArray() => values.ToArray();
-        public IEnumerator GetEnumerator() => values.GetEnumerator();
         public void Dispose() { }
     }
 
@@ -260,7 +259,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public class LinetypeTableRecord : SymbolTableRecord
     {
         internal double[] dashes = new double[0];
-        public string AsciiDescription { get; set; } = "";
         public int NumDashes => dashes.Length;
         public double DashLengthAt(int index) => dashes[index];
         /// <summary>The stand-in loads dash patterns only, so no dash carries a shape or text.</summary>
@@ -331,13 +329,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
         bool ended;
         internal Transaction(TransactionManager manager) { this.manager = manager; }
 
-        public DBObject GetObject(ObjectId id, OpenMode mode) => GetObject(id, mode, false);
-
-        public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased)
+        public DBObject GetObject(ObjectId id, OpenMode mode)
         {
             if (id.IsNull) throw new Exception(ErrorStatus.NullObjectId);
             DBObject found = id.Object;
-            if (found == null || (found.IsErased && !openErased)) throw new Exception(ErrorStatus.WasErased);
+            if (found == null || found.IsErased) throw new Exception(ErrorStatus.WasErased);
             return found;
         }
 
@@ -431,7 +427,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 string[] header = lines[i].Split(new[] { ',' }, 2);
                 if (!header[0].StartsWith("*") || !string.Equals(header[0].Substring(1).Trim(), name, StringComparison.OrdinalIgnoreCase)) continue;
                 string[] pattern = lines[i + 1].Split(',');
-                table.Add(new LinetypeTableRecord { Name = header[0].Substring(1).Trim(), AsciiDescription = header.Length > 1 ? header[1].Trim() : "",
+                table.Add(new LinetypeTableRecord { Name = header[0].Substring(1).Trim(),
                     dashes = pattern.Skip(1).Select(value => double.Parse(value.Trim(), CultureInfo.InvariantCulture)).ToArray() });
                 return;
             }

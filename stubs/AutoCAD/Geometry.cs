@@ -28,7 +28,6 @@ namespace Autodesk.AutoCAD.Geometry
         public Vector3d CrossProduct(Vector3d v) => new Vector3d(Y * v.Z - Z * v.Y, Z * v.X - X * v.Z, X * v.Y - Y * v.X);
         public static Vector3d operator +(Vector3d a, Vector3d b) => new Vector3d(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
         public static Vector3d operator -(Vector3d a, Vector3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
-        public static Vector3d operator -(Vector3d a) => new Vector3d(-a.X, -a.Y, -a.Z);
         public static Vector3d operator *(Vector3d a, double s) => new Vector3d(a.X * s, a.Y * s, a.Z * s);
         public static Vector3d operator *(double s, Vector3d a) => a * s;
         public static Vector3d operator /(Vector3d a, double s) => new Vector3d(a.X / s, a.Y / s, a.Z / s);
@@ -52,11 +51,8 @@ namespace Autodesk.AutoCAD.Geometry
 
     public sealed class CoordinateSystem3d
     {
-        internal CoordinateSystem3d(Point3d origin, Vector3d x, Vector3d y, Vector3d z) { Origin = origin; Xaxis = x; Yaxis = y; Zaxis = z; }
+        internal CoordinateSystem3d(Point3d origin) { Origin = origin; }
         public Point3d Origin { get; }
-        public Vector3d Xaxis { get; }
-        public Vector3d Yaxis { get; }
-        public Vector3d Zaxis { get; }
     }
 
     /// <summary>A 4x4 transformation stored row by row; points are columns multiplied on the right.</summary>
@@ -82,17 +78,16 @@ namespace Autodesk.AutoCAD.Geometry
             this[0, 0] * p.X + this[0, 1] * p.Y + this[0, 2] * p.Z + this[0, 3] * w,
             this[1, 0] * p.X + this[1, 1] * p.Y + this[1, 2] * p.Z + this[1, 3] * w,
             this[2, 0] * p.X + this[2, 1] * p.Y + this[2, 2] * p.Z + this[2, 3] * w);
-        public CoordinateSystem3d CoordinateSystem3d => new CoordinateSystem3d(new Point3d(this[0, 3], this[1, 3], this[2, 3]),
-            new Vector3d(this[0, 0], this[1, 0], this[2, 0]), new Vector3d(this[0, 1], this[1, 1], this[2, 1]), new Vector3d(this[0, 2], this[1, 2], this[2, 2]));
+        public CoordinateSystem3d CoordinateSystem3d => new CoordinateSystem3d(new Point3d(this[0, 3], this[1, 3], this[2, 3]));
     }
 
     public sealed class Plane : IDisposable
     {
-        public Plane(Point3d origin, Vector3d normal) { PointOnPlane = origin; Normal = normal.GetNormal(); }
-        public Point3d PointOnPlane { get; }
-        public Vector3d Normal { get; }
+        readonly Point3d origin;
+        readonly Vector3d normal;
+        public Plane(Point3d origin, Vector3d normal) { this.origin = origin; this.normal = normal.GetNormal(); }
         /// <summary>Moves a point along the normal onto the plane.</summary>
-        internal Point3d Project(Point3d p) => p - Normal * (p - PointOnPlane).DotProduct(Normal);
+        internal Point3d Project(Point3d p) => p - normal * (p - origin).DotProduct(normal);
         public void Dispose() { }
     }
 }

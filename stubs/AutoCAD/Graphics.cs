@@ -12,9 +12,8 @@ namespace Autodesk.AutoCAD
 {
     public sealed class UniqueString
     {
-        UniqueString(string value) { Value = value; }
-        public string Value { get; }
-        public static UniqueString Intern(string value) => new UniqueString(value);
+        UniqueString() { }
+        public static UniqueString Intern(string value) => new UniqueString();
     }
 }
 
@@ -26,10 +25,10 @@ namespace Autodesk.AutoCAD.GraphicsInterface
 
 namespace Autodesk.AutoCAD.GraphicsSystem
 {
+    /// <summary>The stand-in has one kernel, which meets every requirement.</summary>
     public sealed class KernelDescriptor
     {
-        internal readonly List<string> requirements = new List<string>();
-        public void addRequirement(UniqueString requirement) { requirements.Add(requirement.Value); }
+        public void addRequirement(UniqueString requirement) { }
     }
 
     public sealed class GraphicsKernel

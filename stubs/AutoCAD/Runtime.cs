@@ -10,7 +10,7 @@ using System.IO;
 namespace Autodesk.AutoCAD.Runtime
 {
     [Flags]
-    public enum CommandFlags { Modal = 0, Transparent = 1, UsePickSet = 2, Redraw = 4, Session = 0x200000 }
+    public enum CommandFlags { Modal = 0, Session = 0x200000 }
 
     [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
     public sealed class CommandMethodAttribute : Attribute
@@ -41,7 +41,7 @@ namespace Autodesk.AutoCAD.Runtime
         void Terminate();
     }
 
-    public enum ErrorStatus { OK = 0, InvalidInput = 5, NullObjectId = 10, KeyNotFound = 24, WasErased = 84, FileNotFound = 90, DuplicateRecordName = 104, LoadFailed = 130 }
+    public enum ErrorStatus { InvalidInput = 5, NullObjectId = 10, KeyNotFound = 24, WasErased = 84, FileNotFound = 90, DuplicateRecordName = 104, LoadFailed = 130 }
 
     public class Exception : System.Exception
     {

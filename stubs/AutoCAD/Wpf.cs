@@ -95,14 +95,11 @@ namespace Autodesk.AutoCAD.Windows
 
     public sealed class PaletteSet
     {
-        public PaletteSet(string name, Guid toolId) { Name = name; ToolId = toolId; }
-        public string Name { get; }
-        public Guid ToolId { get; }
+        public PaletteSet(string name, Guid toolId) { }
         public PaletteSetStyles Style { get; set; }
         public DockSides DockEnabled { get; set; }
         public bool Visible { get; set; }
-        public ObservableCollection<Visual> Palettes { get; } = new ObservableCollection<Visual>();
-        public void AddVisual(string name, Visual control) { Palettes.Add(control); }
+        public void AddVisual(string name, Visual control) { }
     }
 
     /// <summary>AutoCAD's main window, by its native handle.</summary>
