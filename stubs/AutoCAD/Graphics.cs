@@ -3,7 +3,6 @@
  * and view that draw a line black on white with System.Drawing. It is no renderer beyond that.
  */
 using System;
-using System.Collections.Generic;
 using System.Drawing;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
@@ -47,12 +46,12 @@ namespace Autodesk.AutoCAD.GraphicsSystem
 
     public sealed class Device : IDisposable
     {
-        internal readonly List<View> views = new List<View>();
         internal Size size = new Size(1, 1);
         public Color BackgroundColor { get; set; } = Color.Black;
         public void OnSize(Size value) { size = value; }
-        public bool Add(View view) { views.Add(view); view.device = this; return true; }
-        public bool Erase(View view) { view.device = null; return views.Remove(view); }
+        /// <summary>A view draws on the one device it was added to.</summary>
+        public bool Add(View view) { view.device = this; return true; }
+        public bool Erase(View view) { bool added = view.device == this; if (added) view.device = null; return added; }
         public void Update() { }
         public void Dispose() { }
     }
