@@ -2,12 +2,16 @@
  * Stand-in for BravaTec's native projection bridge, CBProjectionBridge.dll. gcc builds it into a
  * shared library of that name, which Mono loads beside BravaTec.dll. It forwards the two calls
  * BravaTec makes to the hidden-line engine that registers itself when AutoCAD loads
- * AsdkHlrApi24.dbx (the engine's managed stand-in is in stubs/AutoCAD). It also serves the one
+ * AsdkHlrApi24.dbx (the engine's managed stand-in is in stubs/AutoCAD). As on Windows, every copy
+ * of the bridge in the process reaches that one engine: the registration is kept in the process
+ * environment too, and a copy that was not registered reads it there. It also serves the one
  * kernel32 function BravaTec imports, LoadLibraryExW: BravaTec.dll.config maps kernel32.dll here.
  */
 #include <dlfcn.h>
 #include <stdint.h>
+#include <stdio.h>
 #include <stdlib.h>
+#include <unistd.h>
 
 typedef int (*project_fn)(void **ids, int count, void *target_id, double *target, double *direction, int show_hidden,
                           int tangents, short foreground_color, short hidden_color, void *foreground_type,
@@ -21,6 +25,23 @@ void CbProjectionRegister(project_fn project, source_fn source)
 {
     engine_project = project;
     engine_source = source;
+    char kept[80];
+    snprintf(kept, sizeof kept, "%ld %p %p", (long)getpid(), (void *)project, (void *)source);
+    setenv("CB_PROJECTION_ENGINE", kept, 1);
+}
+
+/* The engine this copy was given, or else the one registered with another copy in this process. */
+static int engine_loaded(void)
+{
+    const char *kept = getenv("CB_PROJECTION_ENGINE");
+    long process;
+    void *project, *source;
+    if (engine_project == NULL && kept != NULL && sscanf(kept, "%ld %p %p", &process, &project, &source) == 3
+        && process == (long)getpid()) {
+        engine_project = (project_fn)project;
+        engine_source = (source_fn)source;
+    }
+    return engine_project != NULL;
 }
 
 int CbProjectionProject(void **ids, int count, void *target_id, double *target, double *direction, int show_hidden,
@@ -29,7 +50,7 @@ int CbProjectionProject(void **ids, int count, void *target_id, double *target, 
 {
     static const char missing[] = "The hidden-line engine is not loaded.";
     *visible = *hidden = 0;
-    if (engine_project == NULL) {
+    if (!engine_loaded()) {
         int i = 0;
         for (; i + 1 < capacity && missing[i]; i++) error[i] = (uint16_t)missing[i];
         if (capacity > 0) error[i] = 0;
@@ -42,7 +63,7 @@ int CbProjectionProject(void **ids, int count, void *target_id, double *target, 
 int CbProjectionSource(void *result, void **layer, void **block)
 {
     *layer = *block = NULL;
-    return engine_source == NULL ? 0 : engine_source(result, layer, block);
+    return !engine_loaded() ? 0 : engine_source(result, layer, block);
 }
 
 /* The path arrives in UTF-16; paths here are taken to be ASCII or Latin-1, one byte a character. */
