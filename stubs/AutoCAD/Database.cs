@@ -198,11 +198,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public BlockReference(Point3d position, ObjectId blockTableRecord)
         {
             BlockTableRecord = blockTableRecord;
-            BlockTransform = Matrix3d.Displacement(position - Point3d.Origin);
+            BlockTransform = Matrix3d.Displacement(position - Definition.Origin);
         }
         public ObjectId BlockTableRecord { get; }
+        BlockTableRecord Definition => (BlockTableRecord)BlockTableRecord.Object;
+        /// <summary>Maps the definition into the drawing: its base point (Origin) goes to Position.</summary>
         public Matrix3d BlockTransform { get; set; }
-        public Point3d Position => BlockTransform.CoordinateSystem3d.Origin;
+        public Point3d Position => Definition.Origin.TransformBy(BlockTransform);
         public bool IsDynamicBlock => false;
         public ObjectId DynamicBlockTableRecord => BlockTableRecord;
         public string Name => ((SymbolTableRecord)BlockTableRecord.Object).Name;
@@ -212,7 +214,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             get
             {
                 Extents3d? extents = null;
-                foreach (Entity entity in ((BlockTableRecord)BlockTableRecord.Object).entities.Where(e => !e.IsErased))
+                foreach (Entity entity in Definition.entities.Where(e => !e.IsErased))
                 {
                     var copy = (Entity)entity.Clone(); copy.TransformBy(BlockTransform);
                     Extents3d next = copy.GeometricExtents;

@@ -34,8 +34,9 @@ namespace BrineRo.Tests
         public void Dispose() { Console.SetOut(console); Console.SetIn(new StringReader("")); }
 
         /// <summary>
-        /// Two lines on layers A and B, red and green, and a reference at (25,5) to a block holding
-        /// a blue line, all in model space, plus a vertical line that projects to a point.
+        /// Two lines on layers A and B, red and green, and a reference at (25,5) to a block with base
+        /// point (1,1) holding a blue line from its base point, all in model space, plus a vertical
+        /// line that projects to a point.
         /// </summary>
         ObjectId[] Drawing()
         {
@@ -44,9 +45,9 @@ namespace BrineRo.Tests
                 var layers = (LayerTable)tr.GetObject(database.LayerTableId, OpenMode.ForWrite);
                 foreach (string name in new[] { "A", "B" }) layers.Add(new LayerTableRecord { Name = name + suffix });
                 var blocks = (BlockTable)tr.GetObject(database.BlockTableId, OpenMode.ForWrite);
-                var definition = new BlockTableRecord { Name = "DOOR" + suffix };
+                var definition = new BlockTableRecord { Name = "DOOR" + suffix, Origin = new Point3d(1, 1, 0) };
                 doorBlock = blocks.Add(definition);
-                definition.AppendEntity(Line(0, 0, 0, 2, 0, 0, "B", 5));
+                definition.AppendEntity(Line(1, 1, 0, 3, 1, 0, "B", 5));
                 var space = (BlockTableRecord)tr.GetObject(database.CurrentSpaceId, OpenMode.ForWrite);
                 lineA = space.AppendEntity(Line(5, 5, 1, 15, 5, 1, "A", 1));
                 lineB = space.AppendEntity(Line(5, 5, 0, 5, 10, 3, "B", 3));
