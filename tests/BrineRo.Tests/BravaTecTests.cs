@@ -232,6 +232,8 @@ namespace BrineRo.Tests
         {
             using (ClassicDialog dialog = Dialog(new ClassicOptions()))
             {
+                dialog.Show();
+                Assert.True(dialog.ClientSize.Width >= dialog.Controls[0].PreferredSize.Width, "The dialog is narrower than its contents.");
                 Button create = WinForms.Button(dialog, "Create");
                 WinForms.Field<RadioButton>(dialog, "replace").Checked = true;
                 Assert.Equal(new[] { "Select a block to replace." }, WinForms.CloseMessageBoxes(() => WinForms.Click(create)));
