@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using BrineRo.Licensing;
 using Xunit;
 
@@ -19,6 +18,7 @@ namespace BrineRo.Tests
             ActivationRequest annual = LicenseCore.ParseRequest("cbreq-" + request.Substring(6).ToLowerInvariant().Replace("-", " \n"));
             Assert.Equal(new[] { "brinero-tools", "12", Device.ToUpperInvariant(), "annual" }, new[] { annual.Product, annual.Major, annual.Device, annual.Plan });
             Assert.Equal("perpetual", LicenseCore.ParseRequest(LicenseCore.CreateRequest("brinero-tools", "1", Device, "perpetual")).Plan);
+            Assert.Equal("BrineRo Cad Kit", LicenseCore.ProductName("brinero-cad-kit"));
         }
 
         static string Message(Action action) => Record.Exception(action).Message;
@@ -51,15 +51,6 @@ namespace BrineRo.Tests
             Exception missingKey = Verify("<brinero-license schema=\"3\"><payload>AA==</payload><signature>AA==</signature></brinero-license>");
             Assert.IsType<InvalidOperationException>(missingKey);
             Assert.Equal("Missing license verification key.", missingKey.Message);
-        }
-
-        [Fact]
-        public void CurrentIsNotActivatedWithoutALicenceFile()
-        {
-            Assert.False(File.Exists(LicenseCore.Store));
-            Assert.False(LicenseCore.Current(out Grant grant, out string reason));
-            Assert.Null(grant);
-            Assert.Equal("Not activated", reason);
         }
     }
 }

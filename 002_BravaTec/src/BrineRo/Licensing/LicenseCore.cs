@@ -63,7 +63,7 @@ public static class LicenseCore {
     if (product == "brinero-tools") return "BrineRo Tools";
     if (product == "brinero-vault") return "BrineRo Vault";
     if (product != null && product.StartsWith("brinero-", StringComparison.Ordinal)) {
-      return "BrineRo " + CultureInfo.InvariantCulture.TextInfo.ToTitleCase(product.Substring(9).Replace('-', ' '));
+      return "BrineRo " + CultureInfo.InvariantCulture.TextInfo.ToTitleCase(product.Substring(8).Replace('-', ' '));
     }
     return product ?? "";
   }
