@@ -47,7 +47,7 @@ namespace CalsaLio; public sealed class Plugin : IExtensionApplication { const s
  /// Both caches are cleared before Build(true), so the rebuilt tab reads tools.xml again instead of
  /// reusing the old catalog.
  /// </summary>
- [CommandMethod("CBRELOAD")] public void Reload(){catalogCache.Invalidate();LispDispatch.Invalidate();Build(true);}
+ [CommandMethod("CBRELOAD")] public void Reload(){catalogCache.Invalidate();LispDispatch.Invalidate();Build(true);ToolPalette.Refresh();}
  [CommandMethod("CBOPTIONS")] public void Options()=>Application.ShowModalWindow(new OptionsWindow(false,false,-1)); [CommandMethod("CBFAVORITES")] public void Favorites()=>Application.ShowModalWindow(new OptionsWindow(false,true,-1));
  [CommandMethod("CBABOUT")] public void About()=>Application.ShowModalWindow(Application.MainWindow.Handle,new OptionsWindow(true,false,-1),false); [CommandMethod("CBLICENSE")] public void License()=>Application.ShowModalWindow(Application.MainWindow.Handle,new OptionsWindow(false,false,1),false);
  [CommandMethod("CBTOOLS")] public void Tools()=>ToolPalette.Show();
