@@ -69,7 +69,7 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
 
         static readonly Dictionary<string, object> variables = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase)
         {
-            { "FILEDIA", (short)1 }, { "SAVETIME", (short)10 }, { "REFEDITNAME", "" }, { "BLOCKEDITOR", (short)0 }, { "WSCURRENT", "Drafting & Annotation" }
+            { "FILEDIA", (short)1 }, { "SAVETIME", (short)10 }, { "REFEDITNAME", "" }, { "BLOCKEDITOR", (short)0 }
         };
 
         public static object GetSystemVariable(string name) =>
@@ -125,7 +125,7 @@ namespace Autodesk.AutoCAD.EditorInput
         internal readonly List<KeyValuePair<Type, bool>> allowed = new List<KeyValuePair<Type, bool>>();
         internal string reject = "\nInvalid selection.";
         public PromptEntityOptions(string message) { Message = message; }
-        public string Message { get; set; }
+        public string Message { get; }
         public void SetRejectMessage(string message) { reject = message; }
         public void AddAllowedClass(Type type, bool exactMatch) { allowed.Add(new KeyValuePair<Type, bool>(type, exactMatch)); }
     }
@@ -141,7 +141,7 @@ namespace Autodesk.AutoCAD.EditorInput
         readonly ApplicationServices.Document document;
         internal Editor(ApplicationServices.Document document) { this.document = document; }
 
-        public Matrix3d CurrentUserCoordinateSystem { get; set; } = Matrix3d.Identity;
+        public Matrix3d CurrentUserCoordinateSystem { get; } = Matrix3d.Identity;
 
         public void WriteMessage(string message) { Console.Out.Write(message); Console.Out.Flush(); }
 

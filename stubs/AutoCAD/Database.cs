@@ -1,6 +1,6 @@
 /*
  * Stand-in for AutoCAD's drawing database (Autodesk.AutoCAD.DatabaseServices): an in-memory
- * Database with block, layer, linetype and text style tables, lines and block references, and
+ * Database with block, layer and linetype tables, lines and block references, and
  * transactions that commit, or on Dispose roll back the objects they added and the erasures they
  * made. A drawing is saved as a plain text listing of its entities: the DWG format is not rebuilt.
  */
@@ -19,15 +19,14 @@ using Exception = Autodesk.AutoCAD.Runtime.Exception;
 
 namespace Autodesk.AutoCAD.DatabaseServices
 {
-    public enum OpenMode { ForRead = 0, ForWrite = 1, ForNotify = 2 }
-    public enum DwgVersion { AC1032 = 33, Current = 33 }
+    public enum OpenMode { ForRead = 0, ForWrite = 1 }
+    public enum DwgVersion { AC1032 = 33 }
     public enum FindFileHint { Default = 0 }
     public enum LispDataType { None = 5000, Double = 5001, Point2d = 5002, Int16 = 5003, Angle = 5004, Text = 5005, ObjectId = 5006, Point3d = 5009, Int32 = 5010, Nil = 5019 }
 
     public struct TypedValue
     {
-        public TypedValue(int typeCode, object value) { TypeCode = (short)typeCode; Value = value; }
-        public short TypeCode { get; }
+        public TypedValue(int typeCode, object value) { Value = value; }
         public object Value { get; }
     }
 
@@ -255,7 +254,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public class TextStyleTableRecord : SymbolTableRecord
     {
-        public string FileName { get; set; } = "txt";
+        public string FileName { get; } = "txt";
     }
 
     public class LinetypeTableRecord : SymbolTableRecord
@@ -273,10 +272,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public class ViewTableRecord : SymbolTableRecord
     {
-        public Vector3d ViewDirection { get; set; } = Vector3d.ZAxis;
-        public Point3d Target { get; set; } = Point3d.Origin;
-        public double ViewTwist { get; set; }
-        public bool PerspectiveEnabled { get; set; }
+        public Vector3d ViewDirection { get; } = Vector3d.ZAxis;
+        public Point3d Target { get; } = Point3d.Origin;
+        public double ViewTwist { get; }
+        public bool PerspectiveEnabled { get; }
     }
 
     public abstract class SymbolTable : DBObject, IEnumerable
@@ -300,8 +299,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public struct DBDictionaryEntry
     {
-        public DBDictionaryEntry(string key, ObjectId value) { Key = key; Value = value; }
-        public string Key { get; }
+        public DBDictionaryEntry(ObjectId value) { Value = value; }
         public ObjectId Value { get; }
     }
 
@@ -321,7 +319,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public class BlockTable : SymbolTable { }
     public class LayerTable : SymbolTable { }
     public class LinetypeTable : SymbolTable { }
-    public class TextStyleTable : SymbolTable { }
 
     public class Transaction : IDisposable
     {
@@ -382,13 +379,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Database(bool buildDefaultDrawing, bool noDocument)
         {
             BlockTableId = Table(new BlockTable()); LayerTableId = Table(new LayerTable());
-            LinetypeTableId = Table(new LinetypeTable()); TextStyleTableId = Table(new TextStyleTable());
-            if (!buildDefaultDrawing) return;
+            LinetypeTableId = Table(new LinetypeTable());
             CurrentSpaceId = Add(BlockTableId, new BlockTableRecord { Name = "*Model_Space" });
             Add(BlockTableId, new BlockTableRecord { Name = "*Paper_Space" });
             Add(LayerTableId, new LayerTableRecord { Name = "0" });
             foreach (string name in new[] { "ByBlock", "ByLayer", "Continuous" }) Add(LinetypeTableId, new LinetypeTableRecord { Name = name });
-            Add(TextStyleTableId, new TextStyleTableRecord { Name = "Standard" });
             var layouts = new DBDictionary();
             layouts.Attach(this, ObjectId.Null);
             LayoutDictionaryId = layouts.ObjectId;
@@ -396,7 +391,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             {
                 var layout = new Layout { LayoutName = name, TabOrder = layouts.entries.Count };
                 layout.Attach(this, LayoutDictionaryId);
-                layouts.entries.Add(new DBDictionaryEntry(name, layout.ObjectId));
+                layouts.entries.Add(new DBDictionaryEntry(layout.ObjectId));
             }
         }
 
@@ -406,7 +401,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId BlockTableId { get; }
         public ObjectId LayerTableId { get; }
         public ObjectId LinetypeTableId { get; }
-        public ObjectId TextStyleTableId { get; }
         public ObjectId CurrentSpaceId { get; }
         public ObjectId LayoutDictionaryId { get; }
         public string Filename { get; private set; } = "";
