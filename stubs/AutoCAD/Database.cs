@@ -206,7 +206,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Point3d Position => Definition.Origin.TransformBy(BlockTransform);
         public bool IsDynamicBlock => false;
         public ObjectId DynamicBlockTableRecord => BlockTableRecord;
-        public string Name => ((SymbolTableRecord)BlockTableRecord.Object).Name;
+        public string Name => Definition.Name;
         public override void TransformBy(Matrix3d transform) { BlockTransform = transform * BlockTransform; }
         public override Extents3d GeometricExtents
         {

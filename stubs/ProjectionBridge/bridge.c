@@ -33,10 +33,10 @@ void CbProjectionRegister(project_fn project, source_fn source)
 /* The engine this copy was given, or else the one registered with another copy in this process. */
 static int engine_loaded(void)
 {
-    const char *kept = getenv("CB_PROJECTION_ENGINE");
+    const char *kept;
     long process;
     void *project, *source;
-    if (engine_project == NULL && kept != NULL && sscanf(kept, "%ld %p %p", &process, &project, &source) == 3
+    if (engine_project == NULL && (kept = getenv("CB_PROJECTION_ENGINE")) != NULL && sscanf(kept, "%ld %p %p", &process, &project, &source) == 3
         && process == (long)getpid()) {
         engine_project = (project_fn)project;
         engine_source = (source_fn)source;
