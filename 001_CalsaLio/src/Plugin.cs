@@ -143,7 +143,8 @@ namespace CalsaLio; public sealed class Plugin : IExtensionApplication { const s
  static void ExecuteTool(string kind,string? file,string command){try{var d=Application.DocumentManager.MdiActiveDocument;if(d==null)return;if(kind=="lisp"||command=="BRAVATEC"){if(!ActivationView.Require())return;}string before="";if(kind!="command"){var path=Path.GetFullPath(Path.Combine(Root,file!));if(!File.Exists(path))throw new FileNotFoundException("Tool file not found",path);if(kind=="lisp"){var entry=(string?)Catalog().Elements("panel").Elements("tool").FirstOrDefault(t=>string.Equals((string?)t.Attribute("command"),command,StringComparison.OrdinalIgnoreCase))?.Attribute("entryCommand");if(string.IsNullOrWhiteSpace(entry))throw new InvalidDataException("Missing Lisp entryCommand: "+command);entry=entry.Trim();d.SendStringToExecute(LispDispatch.LoadExpression(path,entry)+"\n"+entry+"\n",true,false,false);return;}before="_.NETLOAD\n\""+path+"\"\n";}d.SendStringToExecute(before+command+"\n",true,false,false);}catch(Exception e){Message(e.Message);}}
  sealed class RunTool:ICommand{readonly string kind,file,command;public RunTool(string kind,string? file,string command){this.kind=kind;this.file=file!;this.command=command;}
   /// <summary>
-  /// CanExecuteChanged ignores subscribers, so the ribbon gets no change notice. CanExecute checks
-  /// for an active document each time it is called.
+  /// CanExecuteChanged hands subscribers to WPF's CommandManager, so the ribbon asks CanExecute
+  /// again after input, for example once a drawing is opened or the last one is closed. CanExecute
+  /// checks for an active document each time it is called.
   /// </summary>
-  public event EventHandler? CanExecuteChanged{add{}remove{}} public bool CanExecute(object? p)=>Application.DocumentManager.MdiActiveDocument!=null; public void Execute(object? p)=>ExecuteTool(kind,file,command);}}
+  public event EventHandler? CanExecuteChanged{add=>CommandManager.RequerySuggested+=value;remove=>CommandManager.RequerySuggested-=value;} public bool CanExecute(object? p)=>Application.DocumentManager.MdiActiveDocument!=null; public void Execute(object? p)=>ExecuteTool(kind,file,command);}}
