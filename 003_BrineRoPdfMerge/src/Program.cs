@@ -110,16 +110,16 @@ internal static class Program
     }
 
     /// <summary>
-    /// Reads a UTF-16 manifest. Its first eight lines give the console executable, the script, the
-    /// value passed after /s, the output folder, the merge target (empty for none), an open-results
-    /// flag, a done-marker path and a script copy. Every later line names one expected PDF, so an
-    /// 11-line manifest expects 3 sheets.
+    /// Reads a UTF-16 manifest. Its first eight lines give the console executable, the drawing
+    /// passed after /i, the script passed after /s, the output folder, the merge target (empty for
+    /// none), an open-results flag, a done-marker path and a script copy. Every later line names
+    /// one expected PDF, so an 11-line manifest expects 3 sheets.
     /// </summary>
     internal static int RunBackgroundJob(string manifest, bool showResults)
     {
         string[] lines = File.ReadAllLines(manifest, Encoding.Unicode);
         if (lines.Length < 9) throw new InvalidDataException("Incomplete background plot job.");
-        string accoreConsole = lines[0], script = lines[1], outputDir = lines[3], mergePath = lines[4];
+        string accoreConsole = lines[0], drawing = lines[1], outputDir = lines[3], mergePath = lines[4];
         string doneMarker = lines[6], scriptCopy = lines[7];
         // console.log and result.txt are written beside the manifest.
         string consoleLog = Path.Combine(Path.GetDirectoryName(manifest), "console.log");
@@ -133,11 +133,11 @@ internal static class Program
         try
         {
             ProcessStartInfo startInfo = new ProcessStartInfo(accoreConsole,
-                "/i \"" + script + "\" /s \"" + lines[2] + "\" /l en-US");
+                "/i \"" + drawing + "\" /s \"" + lines[2] + "\" /l en-US");
             startInfo.UseShellExecute = false;
             startInfo.CreateNoWindow = true;
             startInfo.WindowStyle = ProcessWindowStyle.Hidden;
-            startInfo.WorkingDirectory = Path.GetDirectoryName(script);
+            startInfo.WorkingDirectory = Path.GetDirectoryName(drawing);
             startInfo.RedirectStandardOutput = true; startInfo.RedirectStandardError = true;
             startInfo.StandardOutputEncoding = Encoding.Unicode; startInfo.StandardErrorEncoding = Encoding.Unicode;
             using (StreamWriter writer = new StreamWriter(consoleLog, false, Encoding.Unicode))
@@ -184,9 +184,9 @@ internal static class Program
         }
         finally
         {
-            // The script and its copy are removed whether or not the run succeeded; deletion
-            // errors are ignored.
-            try { File.Delete(script); } catch {}
+            // The drawing copy and the script copy are removed whether or not the run succeeded;
+            // deletion errors are ignored.
+            try { File.Delete(drawing); } catch {}
             try { File.Delete(scriptCopy); } catch {}
         }
         message += "\r\n\r\nOutput folder:\r\n" + outputDir;
