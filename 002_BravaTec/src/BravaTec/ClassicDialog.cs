@@ -194,15 +194,15 @@ public sealed class ClassicDialog : Form {
         // Direction tables for one-byte vectors, indexed by the low nibble: 16 directions
         // counter-clockwise from +X, where 0 is (1,0), 4 is (0,1), 8 is (-1,0) and 12 is (0,-1).
         // For example, byte 0x34 moves length 3 in direction 4, which is (0,3).
-        var subparagraph = new[] {1,1,1,.5f,0,-.5f,-1,-1,-1,-1,-1,-.5f,0,.5f,1,1};
-        var subperpendicular = new[] {0,.5f,1,1,1,1,1,.5f,0,-.5f,-1,-1,-1,-1,-1,-.5f};
+        var directionX = new[] {1,1,1,.5f,0,-.5f,-1,-1,-1,-1,-1,-.5f,0,.5f,1,1};
+        var directionY = new[] {0,.5f,1,1,1,1,1,.5f,0,-.5f,-1,-1,-1,-1,-1,-.5f};
         while (p < end) {
             int c = data[p++]; if (c == 0) return lines;
             // Bytes of 0x10 and above encode length in the high nibble and direction in the low
             // nibble; lower values are opcodes: 1 and 2 raise and lower the pen, 3 and 4 divide or
             // multiply the scale by the next byte (a zero factor is rejected), and 5 and 6 push
             // and pop the position.
-            if (c >= 0x10) { int n = c & 15; move(subparagraph[n] * (c >> 4), subperpendicular[n] * (c >> 4)); }
+            if (c >= 0x10) { int n = c & 15; move(directionX[n] * (c >> 4), directionY[n] * (c >> 4)); }
             else if (c == 1) pen = true;
             else if (c == 2) pen = false;
             else if (c == 3 || c == 4) { if (p >= end || data[p] == 0) return null; scale = c == 3 ? scale / data[p++] : scale * data[p++]; }
@@ -519,7 +519,7 @@ public sealed class ClassicDialog : Form {
             // A true colour is stored as index 7 plus packed RGB, for example (255,128,0) gives
             // 0xFF8000; any other method is stored as its colour index with Rgb -1.
             previous = color.ColorMethod == Autodesk.AutoCAD.Colors.ColorMethod.ByColor
-                ? (color.ColorValue is var rgb ? ColorChoice.From(7, rgb.R << 16 | rgb.G << 8 | rgb.B) : previous)
+                ? ColorChoice.From(7, color.ColorValue.R << 16 | color.ColorValue.G << 8 | color.ColorValue.B)
                 : ColorChoice.From(color.ColorIndex, -1);
         }
         FillColors(box, previous); return previous;

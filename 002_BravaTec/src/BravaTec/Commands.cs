@@ -191,7 +191,7 @@ namespace BravaTec {
         Db.Extents3d? extents=null;int count=0;var groups=new Dictionary<string,Db.BlockTableRecord>();
         // Non-curves and degenerate lines are skipped. Each kept curve goes on layer 0 with the
         // native colour and line type, and only kept curves grow the extents.
-        foreach(Db.ObjectId id in nativeBlock){Db.Curve source=tr.GetObject(id,Db.OpenMode.ForRead) as Db.Curve;if(source==null)continue;Db.Curve curve=Flatten(source,rotation);if(curve==null)continue;if(curve is Db.Line && ((Db.Line)curve).Length<1e-8){curve.Dispose();continue;}curve.SetDatabaseDefaults(db);curve.Layer="0";curve.Color=source.Color;curve.LinetypeId=source.LinetypeId;GroupOwner(tr,bt,output,groups,source,o.GroupMode).AppendEntity(curve);tr.AddNewlyCreatedDBObject(curve,true);count++;if(extents==null)extents=curve.GeometricExtents;else{Db.Extents3d grown=extents.Value;grown.AddExtents(curve.GeometricExtents);extents=grown;}}
+        foreach(Db.ObjectId id in nativeBlock){Db.Curve source=tr.GetObject(id,Db.OpenMode.ForRead) as Db.Curve;if(source==null)continue;Db.Curve curve=Flatten(source,rotation);if(curve==null)continue;if(curve is Db.Line line && line.Length<1e-8){curve.Dispose();continue;}curve.SetDatabaseDefaults(db);curve.Layer="0";curve.Color=source.Color;curve.LinetypeId=source.LinetypeId;GroupOwner(tr,bt,output,groups,source,o.GroupMode).AppendEntity(curve);tr.AddNewlyCreatedDBObject(curve,true);count++;if(extents==null)extents=curve.GeometricExtents;else{Db.Extents3d grown=extents.Value;grown.AddExtents(curve.GeometricExtents);extents=grown;}}
         // The intermediate native block is emptied and erased once its curves have been copied.
         foreach(Db.ObjectId id in nativeBlock)((Db.Entity)tr.GetObject(id,Db.OpenMode.ForWrite)).Erase();
         nativeBlock.Erase();
@@ -203,7 +203,7 @@ namespace BravaTec {
         // This moves the lower-left corner of the extents to the origin and leaves Z unchanged.
         // With extents min (12.5, -3), the displacement is (-12.5, 3, 0). Group children move too,
         // because each is reached through a reference at the origin inside output.
-        Ge.Point3d origin=Ge.Point3d.Origin;double minX=extents.Value.MinPoint.X;Ge.Matrix3d reset=Ge.Matrix3d.Displacement(origin-new Ge.Point3d(minX,extents.Value.MinPoint.Y,0));
+        Ge.Matrix3d reset=Ge.Matrix3d.Displacement(Ge.Point3d.Origin-new Ge.Point3d(extents.Value.MinPoint.X,extents.Value.MinPoint.Y,0));
         foreach(Db.ObjectId id in output)((Db.Entity)tr.GetObject(id,Db.OpenMode.ForWrite)).TransformBy(reset);
         stopwatch.Stop();
         ed.WriteMessage(string.Format("\nBRAVATEC_RESULT: {0} curves; native visible={1}, hidden={2}; processing={3:F3}s.",count,visible,hidden,stopwatch.Elapsed.TotalSeconds));
@@ -212,7 +212,7 @@ namespace BravaTec {
         if(o.Destination==2){using(Db.Database exp=db.Wblock(output.ObjectId))exp.SaveAs(o.FileName,Db.DwgVersion.AC1032);ed.WriteMessage("\nExported: "+o.FileName);return;}
         // The replacement definition is emptied and refilled with copies of output shifted by its
         // base point, so the lower-left corner lands on that point. Output is then erased.
-        if(o.Destination==1){Db.BlockTableRecord replacement=(Db.BlockTableRecord)tr.GetObject(o.Replacement,Db.OpenMode.ForWrite);var old=new List<Db.ObjectId>();foreach(Db.ObjectId id in replacement)old.Add(id);foreach(Db.ObjectId id in old)((Db.Entity)tr.GetObject(id,Db.OpenMode.ForWrite)).Erase();foreach(Db.ObjectId id in output){Db.Entity item=(Db.Entity)((Db.Entity)tr.GetObject(id,Db.OpenMode.ForRead)).Clone();item.TransformBy(Ge.Matrix3d.Displacement(replacement.Origin-Ge.Point3d.Origin));replacement.AppendEntity(item);tr.AddNewlyCreatedDBObject(item,true);}foreach(Db.ObjectId id in output)((Db.Entity)tr.GetObject(id,Db.OpenMode.ForWrite)).Erase();output.Erase();}
+        if(o.Destination==1){Db.BlockTableRecord replacement=(Db.BlockTableRecord)tr.GetObject(o.Replacement,Db.OpenMode.ForWrite);var old=new List<Db.ObjectId>();foreach(Db.ObjectId id in replacement)old.Add(id);foreach(Db.ObjectId id in old)((Db.Entity)tr.GetObject(id,Db.OpenMode.ForWrite)).Erase();foreach(Db.ObjectId id in output){Db.Entity item=(Db.Entity)tr.GetObject(id,Db.OpenMode.ForRead).Clone();item.TransformBy(Ge.Matrix3d.Displacement(replacement.Origin-Ge.Point3d.Origin));replacement.AppendEntity(item);tr.AddNewlyCreatedDBObject(item,true);}foreach(Db.ObjectId id in output)((Db.Entity)tr.GetObject(id,Db.OpenMode.ForWrite)).Erase();output.Erase();}
         else{if(insertion==null)throw new InvalidOperationException("An insertion point is required.");var reference=new Db.BlockReference(Ge.Point3d.Origin,output.ObjectId);reference.SetDatabaseDefaults(db);reference.BlockTransform=Ge.Matrix3d.Displacement(insertion.Value.TransformBy(ucs)-ucs.CoordinateSystem3d.Origin)*ucs;
           Db.BlockTableRecord space=(Db.BlockTableRecord)tr.GetObject(db.CurrentSpaceId,Db.OpenMode.ForWrite);space.AppendEntity(reference);tr.AddNewlyCreatedDBObject(reference,true);}
         tr.Commit();ed.Regen();ed.WriteMessage("\nCB FLATSHOT completed.");}}
