@@ -13,6 +13,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Windows;
+using Autodesk.AutoCAD.DatabaseServices;
 using AcadApp = Autodesk.AutoCAD.ApplicationServices.Application;
 
 namespace CalsaLio
@@ -59,7 +60,7 @@ namespace CalsaLio
                 // to the calling script.
                 window.PaintBeforePlot();
                 // A single typed value of 1, the only non-null result this function produces.
-                return new Autodesk.AutoCAD.DatabaseServices.ResultBuffer(new Autodesk.AutoCAD.DatabaseServices.TypedValue(5003, (short)1));
+                return new Autodesk.AutoCAD.DatabaseServices.ResultBuffer(new Autodesk.AutoCAD.DatabaseServices.TypedValue((int)LispDataType.Int16, (short)1));
             }
             if (foreground is not null)
             {
@@ -149,11 +150,11 @@ namespace CalsaLio
             {
                 // Finds the catalog tool with this id whose kind is lisp. The asset is looked up
                 // in the same folder as that tool's file attribute.
-                var panel = Plugin.Catalog().Elements("panel").Elements("tool")
+                var tool = Plugin.Catalog().Elements("panel").Elements("tool")
                     .FirstOrDefault(t => (string?)t.Attribute("id") == moduleId && (string?)t.Attribute("kind") == "lisp");
-                if (panel is null)
+                if (tool is null)
                     throw new ArgumentException("Unknown Lisp module.");
-                assetPath = Path.Combine(Path.GetDirectoryName((string)panel.Attribute("file")!)!, assetName);
+                assetPath = Path.Combine(Path.GetDirectoryName((string)tool.Attribute("file")!)!, assetName);
             }
             var root = Plugin.Root;
             var path = Path.GetFullPath(Path.Combine(root, assetPath));
@@ -177,7 +178,7 @@ namespace CalsaLio
                 throw new FileNotFoundException("Missing or invalid module asset", assetPath);
 
             // Returns the resolved full path as a single string typed value.
-            return new(5005, path);
+            return new((int)LispDataType.Text, path);
         }
 
         [Autodesk.AutoCAD.Runtime.LispFunction("CBHELPTOPIC")]
@@ -231,10 +232,10 @@ namespace CalsaLio
             // Values, then "V" or "H" for orientation, then one 1 or 0 per option.
             var result = new Autodesk.AutoCAD.DatabaseServices.ResultBuffer();
             foreach (var value in window.Values)
-                result.Add(new(5001, value));
-            result.Add(new(5005, window.Vertical ? "V" : "H"));
+                result.Add(new((int)LispDataType.Double, value));
+            result.Add(new((int)LispDataType.Text, window.Vertical ? "V" : "H"));
             foreach (var option in window.Options)
-                result.Add(new(5003, (short)(option ? 1 : 0)));
+                result.Add(new((int)LispDataType.Int16, (short)(option ? 1 : 0)));
             return result;
         }
     }
@@ -338,7 +339,7 @@ namespace CalsaLio
                     // printing, both within 0..Total. With Total 5, "2 3" shows "Printing sheet
                     // 3/5" with 2 done, "5 0" shows finalizing, and "2 0" shows waiting.
                     if (values.Length == 2 && int.TryParse(values[0], out int completed) && int.TryParse(values[1], out int printing)
-                        && completed is >= 0 && completed <= Total && printing >= 0 && printing <= Total)
+                        && completed >= 0 && completed <= Total && printing >= 0 && printing <= Total)
                     {
                         string label = printing > 0
                             ? $"Printing sheet {printing}/{Total}"
