@@ -244,20 +244,20 @@ internal sealed class TankProfilePreview : FrameworkElement
         if (Values == null) return;
         double id = Values[0], l = Values[1], st = Values[2], ht = Values[3], hsl = Values[4], r = Values[5], k = Values[6];
         // xr is the shell end, le the end of the straight flange and h the knuckle center height.
-        // The crown center sits on the axis at tanX, R - r away from the knuckle center, which
+        // The crown center sits on the axis at crownX, R - r away from the knuckle center, which
         // fixes the horizontal gap v. With the defaults: half 750, h 485, R - r 1157, v ≈ 1050.4,
-        // le 1270, tanX ≈ 219.6.
+        // le 1270, crownX ≈ 219.6.
         double xr = l / 2, half = id / 2, le = xr + hsl, h = half - k, v = Math.Sqrt((r - k) * (r - k) - h * h);
         // alpha is the angle of the line from the crown center to the knuckle center, where the
-        // two arcs meet (≈ 0.432 rad with the defaults). halfY is the outermost x of the outer
+        // two arcs meet (≈ 0.432 rad with the defaults). halfLength is the outermost x of the outer
         // head contour, the larger of the knuckle and crown extents: max(1545, ≈1651.6) with the
         // defaults.
-        double tanX = le - v, alpha = Math.Atan2(h, v), halfY = Math.Max(le + k + ht, tanX + r + ht);
+        double crownX = le - v, alpha = Math.Atan2(h, v), halfLength = Math.Max(le + k + ht, crownX + r + ht);
         double overall = half + Math.Max(st, ht), pad = 0.18 * id;
         // Takes the tighter of the width fit and the height fit, each padded by 0.18 ID; vertical
         // mode swaps which extent maps to the width because Screen rotates the drawing.
-        scale = Vertical ? Math.Min(ActualWidth * 0.68 / (2 * (overall + pad)), ActualHeight * 0.76 / (2 * (halfY + pad))) : Math.Min(ActualWidth * 0.80 / (2 * (halfY + pad)), ActualHeight * 0.70 / (2 * (overall + pad)));
-        if (Centerline) Line(-halfY - 0.1 * id, 0, halfY + 0.1 * id, 0, muted);
+        scale = Vertical ? Math.Min(ActualWidth * 0.68 / (2 * (overall + pad)), ActualHeight * 0.76 / (2 * (halfLength + pad))) : Math.Min(ActualWidth * 0.80 / (2 * (halfLength + pad)), ActualHeight * 0.70 / (2 * (overall + pad)));
+        if (Centerline) Line(-halfLength - 0.1 * id, 0, halfLength + 0.1 * id, 0, muted);
         // Inner and outer shell lines on both sides of the axis, spanning the shell length only.
         foreach (double radial in new[] { half, -half, half + st, -half - st }) Line(-xr, radial, xr, radial, shell);
         foreach (int side in new[] { -1, 1 })
@@ -271,7 +271,7 @@ internal sealed class TankProfilePreview : FrameworkElement
                 // Upper knuckle, crown and lower knuckle in sequence, joining the top flange line
                 // to the bottom one.
                 Arc(le, h, k + offset, alpha, Math.PI / 2, side, head);
-                Arc(tanX, 0, r + offset, -alpha, alpha, side, head);
+                Arc(crownX, 0, r + offset, -alpha, alpha, side, head);
                 Arc(le, -h, k + offset, -Math.PI / 2, -alpha, side, head);
             }
             // Short joints at each shell end between the shell's outer line and the head's outer
@@ -291,9 +291,9 @@ internal sealed class TankProfilePreview : FrameworkElement
             case 2: Line(-xr, half + st, xr, half + st, selected); Line(-xr * 0.45, half + st, -xr * 0.45, rail, selected); Badge(-xr * 0.45, rail); break;
             // Only the right head's outer crown is highlighted, with a leader along the axis to a
             // badge beyond the head.
-            case 3: Arc(tanX, 0, r + ht, -alpha, alpha, 1, selected); Line(tanX + r + ht, 0, halfY + pad, 0, selected); Badge(halfY + pad, 0); break;
+            case 3: Arc(crownX, 0, r + ht, -alpha, alpha, 1, selected); Line(crownX + r + ht, 0, halfLength + pad, 0, selected); Badge(halfLength + pad, 0); break;
             case 4: Line(xr, half, xr, rail, muted); Line(le, half, le, rail, muted); Dim(xr, rail, le, rail); break;
-            case 5: Dim(tanX, 0, tanX + r * Math.Cos(alpha * .6), r * Math.Sin(alpha * .6)); break;
+            case 5: Dim(crownX, 0, crownX + r * Math.Cos(alpha * .6), r * Math.Sin(alpha * .6)); break;
             // The knuckle radius is drawn from its center to the arc midpoint, halfway between
             // alpha and a right angle.
             case 6: Arc(le, h, k, alpha, Math.PI / 2, 1, selected); double a = (alpha + Math.PI / 2) / 2; Dim(le, h, le + k * Math.Cos(a), h + k * Math.Sin(a)); break;
