@@ -220,11 +220,11 @@ namespace CalsaLio
             Line(frame, life ? T("One-time license", "License vĩnh viễn") : T("Flexible yearly access", "Gia hạn hằng năm"), 15, 68, 13, life ? "#FACC15" : "#6BB7FF", true);
             Line(frame, life ? "99 USD" : "69 USD", 15, 104, 26, life ? "#FFD64D" : "#4EA3FF", true);
             Line(frame, life ? T("One-time payment • Forever", "Thanh toán một lần • Vĩnh viễn") : T("Per year • 12 months", "Mỗi năm • 12 tháng"), 15, 150, 13, "#B7C5DF", false);
-            At(frame, Artwork(life ? "gem" : "rocket", 86, life ? 82 : 90, true), life ? 196 : 196, life ? 81 : 72);
+            At(frame, Artwork(life ? "gem" : "rocket", 86, life ? 82 : 90, true), 196, life ? 81 : 72);
             At(frame, new Border { Width = 279, Height = 1, Background = B("#355D9A") }, 15, 174);
-            var commonF = new[] { T("Full PRO tool access", "Đầy đủ công cụ PRO"), T("No expiration date", "Không hết hạn sử dụng"), T("Products listed in license", "Sản phẩm theo license"), T("Licensed major version", "Phiên bản theo license"), T("Offline activation", "Kích hoạt offline"), T("One device", "Sử dụng trên một thiết bị") };
-            var annualF = new[] { T("Full PRO tool access", "Đầy đủ công cụ PRO"), T("Valid until expiration date", "Dùng đến ngày hết hạn"), T("Renew with a new license", "Gia hạn bằng license mới"), T("Licensed major version", "Phiên bản theo license"), T("Offline activation", "Kích hoạt offline"), T("One device", "Sử dụng trên một thiết bị") };
-            var f = life ? commonF : annualF;
+            var perpetualFeatures = new[] { T("Full PRO tool access", "Đầy đủ công cụ PRO"), T("No expiration date", "Không hết hạn sử dụng"), T("Products listed in license", "Sản phẩm theo license"), T("Licensed major version", "Phiên bản theo license"), T("Offline activation", "Kích hoạt offline"), T("One device", "Sử dụng trên một thiết bị") };
+            var annualFeatures = new[] { T("Full PRO tool access", "Đầy đủ công cụ PRO"), T("Valid until expiration date", "Dùng đến ngày hết hạn"), T("Renew with a new license", "Gia hạn bằng license mới"), T("Licensed major version", "Phiên bản theo license"), T("Offline activation", "Kích hoạt offline"), T("One device", "Sử dụng trên một thiết bị") };
+            var f = life ? perpetualFeatures : annualFeatures;
             // Feature rows start at y 182 and step 22 px, so the sixth row sits at y 292, just
             // above the copy button at y 314.
             for (int i = 0; i < f.Length; i++) Line(frame, "◉  " + f[i], 15, 182 + i * 22, 12, life ? "#FFEAB2" : "#DBE7FF", false);
@@ -337,7 +337,7 @@ namespace CalsaLio
                     feedbackTimer.Stop();
                     feedbackTimer.Start();
                 }
-                catch (Exception stale) { MessageBox.Show(window, stale.Message); }
+                catch (Exception ex) { MessageBox.Show(window, ex.Message); }
             };
             // When Render replaces the content, the old text block unloads and its timer stops, so
             // a pending tick does not act on elements that are no longer shown.

@@ -191,8 +191,7 @@ internal sealed class HelpWindow : Window
             };
             // Links to the panel of this loop pass. Clicking a link calls BringIntoView, which
             // makes the enclosing scroller scroll that section into view.
-            var anchor = panel;
-            link.Click += (_,_) => anchor.BringIntoView();
+            link.Click += (_,_) => panel.BringIntoView();
             navigation.Children.Add(link);
         }
     }

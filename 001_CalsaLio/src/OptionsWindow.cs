@@ -7,7 +7,6 @@
  */
 using System.Windows;
 using System.Windows.Controls;
-using WpfColor = System.Windows.Media.Color;
 
 namespace CalsaLio;
 
