@@ -519,7 +519,7 @@ public sealed class ClassicDialog : Form {
             // A true colour is stored as index 7 plus packed RGB, for example (255,128,0) gives
             // 0xFF8000; any other method is stored as its colour index with Rgb -1.
             previous = color.ColorMethod == Autodesk.AutoCAD.Colors.ColorMethod.ByColor
-                ? ColorChoice.From(7, color.ColorValue.R << 16 | color.ColorValue.G << 8 | color.ColorValue.B)
+                ? ColorChoice.From(7, color.ColorValue.ToArgb() & 0xFFFFFF)
                 : ColorChoice.From(color.ColorIndex, -1);
         }
         FillColors(box, previous); return previous;
